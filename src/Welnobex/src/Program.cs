@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Media;
 using System.Runtime.InteropServices;
@@ -118,6 +119,16 @@ namespace BelleLix
         public void OpenSite()
         {
             _form.InvokeAction(() => _form.OpenOfficialSite());
+        }
+    }
+
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
         }
     }
 }
