@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -19,11 +20,11 @@ namespace BelleLix
         public const string AppProduct = "Toy参数柜体工具";
         public const string PluginMarker = "Toy_Suite.rb";
         public const string PluginFolder = "Toy_Suite";
-        public const string SiteUrl = "https://plugin-portal.example/";
-        public const string DownloadUrl = "https://plugin-portal.example/uploads/toy.rbz";
-        public const string VersionUrl = "https://plugin-portal.example/uploads/banbenhao.txt";
-        public const string NoticeUrl = "https://plugin-portal.example/uploads/gonggao.txt";
-        public const string FgloaderUrl = "https://plugin-portal.example/uploads/fgloader.rbz";
+        public static readonly string SiteUrl = ConfigurationManager.AppSettings["SiteUrl"] ?? "https://plugin-portal.example/";
+        public static readonly string DownloadUrl = SiteUrl + "uploads/toy.rbz";
+        public static readonly string VersionUrl = SiteUrl + "uploads/banbenhao.txt";
+        public static readonly string NoticeUrl = SiteUrl + "uploads/gonggao.txt";
+        public static readonly string FgloaderUrl = SiteUrl + "uploads/fgloader.rbz";
         public const string VersionStampFile = "toy_version.txt";
         private const int WM_NCLBUTTONDOWN = 0xA1;
         private const int HTCAPTION = 0x0002;
