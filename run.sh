@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# ./run.sh test   installs what is missing, builds, and runs the tests under Xvfb
-# ./run.sh start  builds and starts BelleLix under Mono (under Xvfb where there is no display)
+# ./run.sh test   installs what is missing, builds, and runs the tests under Mono and Xvfb
+# ./run.sh start  installs what is missing, builds, and starts BelleLix under Mono (under Xvfb where there is no display)
 # Both run with the stand-ins in stubs/ (see README.md) and in a HOME of their own.
 set -e -o pipefail
 cd "$(dirname "$0")"
@@ -9,14 +9,21 @@ test) project=tests/BelleLix.Tests ;;
 start) project=src ;;
 *) echo "usage: $0 test|start" >&2; exit 2 ;;
 esac
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v openbox >/dev/null; then
     apt-get update
-    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel libmono-system-windows-forms4.0-cil xvfb
+    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel libmono-system-windows-forms4.0-cil xvfb openbox
 fi
+# Runs mono under Xvfb, with openbox as the desktop's window manager.
+xmono() { xvfb-run -a sh -c 'openbox & exec mono "$@"' mono "$@"; }
 dotnet build $project
 out=$project/bin/Debug/net48
 runner=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 if [ "$1" = test ]; then export HOME=$(mktemp -d); else export HOME=$PWD/.home; mkdir -p "$HOME"; fi
+
+gcc -shared -fPIC -o $out/libshell32.so stubs/shell32/shell32.c
+mcs -nologo -out:$out/sketchup-standin.exe stubs/sketchup/SketchUp.cs
+mono $out/sketchup-standin.exe 2021 2023
+export PATH=$PWD/stubs/bin:$PATH
 
 port=18765
 sed -i "s#https://plugin-portal.example/#http://127.0.0.1:$port/#" $out/BelleLix.exe.config
@@ -29,11 +36,11 @@ until python3 -c "import socket; socket.create_connection(('127.0.0.1', $port))"
 done
 
 if [ "$1" = start ]; then
-    if [ -n "$DISPLAY" ]; then mono $out/BelleLix.exe; else xvfb-run -a mono $out/BelleLix.exe; fi
+    if [ -n "$DISPLAY" ]; then mono $out/BelleLix.exe; else xmono $out/BelleLix.exe; fi
     exit
 fi
 rc=0
-xvfb-run -a mono "$runner" $out/BelleLix.Tests.dll -parallel none | tee "$HOME/xunit.log" || rc=$?
+xmono "$runner" $out/BelleLix.Tests.dll -parallel none -noshadow | tee "$HOME/xunit.log" || rc=$?
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$HOME/xunit.log" |
     { read t e f s; echo "$((t - e - f - s)) passed, $((e + f)) failed, $s skipped"; }
 exit $rc
