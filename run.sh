@@ -14,7 +14,7 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command
     DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel libmono-system-windows-forms4.0-cil xvfb openbox
 fi
 # Runs mono under Xvfb, with openbox as the desktop's window manager.
-xmono() { xvfb-run -a sh -c 'openbox & exec mono "$@"' mono "$@"; }
+xmono() { xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & exec mono "$@"' mono "$@"; }
 dotnet build $project
 out=$project/bin/Debug/net48
 runner=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
