@@ -29,9 +29,9 @@ port=18765
 sed -i "s#https://plugin-portal.example/#http://127.0.0.1:$port/#" $out/BelleLix.exe.config
 python3 stubs/portal/portal.py $port >"$HOME/portal.log" 2>&1 &
 portal=$!
-trap 'kill $portal' EXIT
-until python3 -c "import socket; socket.create_connection(('127.0.0.1', $port))" 2>/dev/null; do
-    kill -0 $portal
+trap 'kill $portal 2>/dev/null || true' EXIT
+until grep -q serving "$HOME/portal.log"; do
+    kill -0 $portal 2>/dev/null || { cat "$HOME/portal.log" >&2; exit 1; }
     sleep 0.2
 done
 

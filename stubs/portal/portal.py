@@ -20,6 +20,8 @@ try:
                 for f in files:
                     rbz.write(os.path.join(folder, f), os.path.relpath(os.path.join(folder, f), src))
     handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=root)
-    http.server.ThreadingHTTPServer(('127.0.0.1', int(sys.argv[1])), handler).serve_forever()
+    server = http.server.ThreadingHTTPServer(('127.0.0.1', int(sys.argv[1])), handler)
+    print('serving on http://127.0.0.1:%s/' % sys.argv[1], flush=True)
+    server.serve_forever()
 finally:
     shutil.rmtree(root)
