@@ -17,16 +17,21 @@ fi
 xmono() { xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & exec mono "$@"' mono "$@"; }
 dotnet build $project
 out=$project/bin/Debug/net48
-runner=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
-if [ "$1" = test ]; then export HOME=$(mktemp -d); else export HOME=$PWD/.home; mkdir -p "$HOME"; fi
+port=18765
+if [ "$1" = test ]; then
+    runner=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+    export HOME=$(mktemp -d)
+else
+    sed -i "s#https://plugin-portal.example/#http://127.0.0.1:$port/#" $out/BelleLix.exe.config
+    export HOME=$PWD/.home
+    mkdir -p "$HOME"
+fi
 
 gcc -shared -fPIC -o $out/libshell32.so stubs/shell32/shell32.c
 mcs -nologo -out:$out/sketchup-standin.exe stubs/sketchup/SketchUp.cs
 mono $out/sketchup-standin.exe 2021 2023
 export PATH=$PWD/stubs/bin:$PATH
 
-port=18765
-sed -i "s#https://plugin-portal.example/#http://127.0.0.1:$port/#" $out/BelleLix.exe.config
 python3 stubs/portal/portal.py $port >"$HOME/portal.log" 2>&1 &
 portal=$!
 trap 'kill $portal 2>/dev/null || true' EXIT
