@@ -190,8 +190,11 @@ namespace BelleLix.Tests
             Assert.Contains("\n\n失败：\nbad.rbz：", Ui.Answer(DialogResult.OK));
             Assert.Empty(Entries(plugins));
 
-            Ui.Zip(toy, "Toy_Suite.rb", "ext.version = \"2.2.0\"");
             Ui.Zip(other, "other.rb", "# other");
+            DropOnPage(other);
+            Assert.StartsWith("成功安装 1 个插件包到 ", Ui.Answer(DialogResult.OK));
+
+            Ui.Zip(toy, "Toy_Suite.rb", "ext.version = \"2.2.0\"");
             File.WriteAllText(notes, "");
             Drop(toy, other, notes);
             string report = Ui.Answer(DialogResult.OK);
@@ -209,6 +212,16 @@ namespace BelleLix.Tests
             form.Invoke((Action)delegate
             {
                 typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { e });
+            });
+        }
+
+        /// <summary>Raises the page's Navigating as the browser does when a file is dropped on it.</summary>
+        static void DropOnPage(string file)
+        {
+            WebBrowser page = Ui.Form.Controls.OfType<WebBrowser>().Single();
+            page.Invoke((Action)delegate
+            {
+                typeof(WebBrowser).GetMethod("OnNavigating", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { new WebBrowserNavigatingEventArgs(new Uri(file), "") });
             });
         }
 

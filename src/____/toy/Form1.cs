@@ -147,7 +147,7 @@ namespace BelleLix
             webBrowser.IsWebBrowserContextMenuEnabled = false;
             webBrowser.ScriptErrorsSuppressed = true;
             webBrowser.WebBrowserShortcutsEnabled = false;
-            webBrowser.AllowWebBrowserDrop = false;
+            webBrowser.AllowWebBrowserDrop = true;
             webBrowser.ObjectForScripting = new ScriptBridge(this);
             webBrowser.ScrollBarsEnabled = false;
 
@@ -1475,7 +1475,13 @@ function updateStatus(msg, progress) {
 
         private void EnableDragDrop(Control root)
         {
-            if (root is WebBrowser) return;
+            WebBrowser browser = root as WebBrowser;
+            if (browser != null)
+            {
+                browser.Navigating -= OnBrowserNavigating;
+                browser.Navigating += OnBrowserNavigating;
+                return;
+            }
             root.AllowDrop = true;
             root.DragEnter -= OnFormDragEnter;
             root.DragDrop -= OnFormDragDrop;
@@ -1496,6 +1502,16 @@ function updateStatus(msg, progress) {
             List<string> files = GetInstallableDropFiles(e);
             if (files.Count == 0) return;
             InstallDroppedPackages(files);
+        }
+
+        private void OnBrowserNavigating(object sender, WebBrowserNavigatingEventArgs e)
+        {
+            // 页面上拖入的文件会让浏览器导航到该文件：取消导航，按拖入安装处理
+            if (e.Url == null || e.Url.ToString() == "about:blank") return;
+            e.Cancel = true;
+            if (busy || !e.Url.IsFile || !File.Exists(e.Url.LocalPath)) return;
+            string ext = Path.GetExtension(e.Url.LocalPath).ToLowerInvariant();
+            if (ext == ".rbz" || ext == ".zip") InstallDroppedPackages(new List<string> { e.Url.LocalPath });
         }
 
         private static List<string> GetInstallableDropFiles(DragEventArgs e)
