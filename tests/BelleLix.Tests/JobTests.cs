@@ -193,6 +193,7 @@ namespace BelleLix.Tests
             Ui.Zip(other, "other.rb", "# other");
             DropOnPage(other);
             Assert.StartsWith("成功安装 1 个插件包到 ", Ui.Answer(DialogResult.OK));
+            Assert.Equal(new[] { "other.rb" }, Entries(plugins));
 
             Ui.Zip(toy, "Toy_Suite.rb", "ext.version = \"2.2.0\"");
             File.WriteAllText(notes, "");

@@ -1553,7 +1553,8 @@ function updateStatus(msg, progress) {
                         try
                         {
                             ExtractRbz(path, target, null);
-                            StampAfterLocalInstall(target);
+                            using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(path))
+                                if (zip.GetEntry(PluginMarker) != null) StampAfterLocalInstall(target);
                             ok++;
                         }
                         catch (Exception ex) { errors.Add(name + "：" + ex.Message); }
