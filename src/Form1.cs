@@ -119,7 +119,7 @@ namespace BelleLix
             {
                 try
                 {
-                    this.BeginInvoke((Delegate)act);
+                    this.BeginInvoke(act);
                 }
                 catch 
                 {
@@ -1772,7 +1772,7 @@ function updateStatus(msg, progress) {
             try
             {
                 string text;
-                using (System.IO.FileStream fs = System.IO.File.OpenRead(path))
+                using (FileStream fs = File.OpenRead(path))
                 {
                     int len = (int)Math.Min(fs.Length, 64 * 1024);
                     byte[] buf = new byte[len];

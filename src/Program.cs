@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Media;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace BelleLix
 {
