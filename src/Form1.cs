@@ -1673,10 +1673,10 @@ function updateStatus(msg, progress) {
         private static bool UninstallPlugin(string pluginsDir)
         {
             bool any = false;
-            string rbzFile = Path.Combine(pluginsDir, PluginMarker);
+            string markerFile = Path.Combine(pluginsDir, PluginMarker);
             string pluginFolder = Path.Combine(pluginsDir, PluginFolder);
             string stampFile = Path.Combine(pluginsDir, "toy_toy_version.txt");
-            if (File.Exists(rbzFile)) { File.Delete(rbzFile); any = true; }
+            if (File.Exists(markerFile)) { File.Delete(markerFile); any = true; }
             if (Directory.Exists(pluginFolder)) { Directory.Delete(pluginFolder, true); any = true; }
             try { if (File.Exists(stampFile)) File.Delete(stampFile); } catch { }
             return any;
@@ -1894,9 +1894,9 @@ function updateStatus(msg, progress) {
                 }
                 if (!string.IsNullOrEmpty(requiredMarker))
                 {
-                    string oldRbz = Path.Combine(targetPlugins, PluginMarker);
+                    string oldMarker = Path.Combine(targetPlugins, PluginMarker);
                     string oldFolder = Path.Combine(targetPlugins, PluginFolder);
-                    if (File.Exists(oldRbz)) File.Delete(oldRbz);
+                    if (File.Exists(oldMarker)) File.Delete(oldMarker);
                     if (Directory.Exists(oldFolder)) Directory.Delete(oldFolder, true);
                 }
                 foreach (string entry in Directory.GetFileSystemEntries(source))
@@ -2003,8 +2003,8 @@ function updateStatus(msg, progress) {
                 {
                     int? year = YearFromName(Path.GetFileName(child));
                     if (!year.HasValue) continue;
-                    string fo = Path.GetFileName(child);
-                    string versionName = fo.IndexOf("SketchUp", StringComparison.OrdinalIgnoreCase) >= 0 ? fo : "SketchUp " + year;
+                    string folderName = Path.GetFileName(child);
+                    string versionName = folderName.IndexOf("SketchUp", StringComparison.OrdinalIgnoreCase) >= 0 ? folderName : "SketchUp " + year;
                     addRecord(year.Value, versionName, delegate (SketchUpInstall item) { });
                 }
             }
