@@ -93,7 +93,7 @@ namespace BelleLix
 
             InitBrowser();
 
-            // 注入定时任务属性，让电子公告在 1 分钟后进一步更新
+            // 每分钟重新加载一次电子公告
             noticeRefreshTimer = new System.Windows.Forms.Timer();
             noticeRefreshTimer.Interval = 60000; // 60 秒
             noticeRefreshTimer.Tick += (s, e) => {
@@ -1434,19 +1434,15 @@ function updateStatus(msg, progress) {
             {
                 return MessageBox.Show("在 " + item.VersionName + " 下未检测到 fgloader 文件夹。\n\n是否直接从服务器下载安装修复环境？", AppTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
             }
-            string pathLines;
+            StringBuilder sbPaths = new StringBuilder();
+            int limit = Math.Min(found.Count, 8);
+            for (int i = 0; i < limit; i++)
             {
-                StringBuilder sbPaths = new StringBuilder();
-                int limit = Math.Min(found.Count, 8);
-                for (int i = 0; i < limit; i++)
-                {
-                    sbPaths.AppendLine(found[i]);
-                }
-                if (found.Count > limit)
-                    sbPaths.AppendLine("… 另有 " + (found.Count - limit) + " 个");
-                pathLines = sbPaths.ToString();
+                sbPaths.AppendLine(found[i]);
             }
-            string msg = "在 " + item.VersionName + " 下检测到 " + found.Count + " 个 fgloader 文件夹：\n\n" + pathLines + "\n是否将上述文件夹（含内部文件）全部移入回收站，并从服务器重新安装修复环境？";
+            if (found.Count > limit)
+                sbPaths.AppendLine("… 另有 " + (found.Count - limit) + " 个");
+            string msg = "在 " + item.VersionName + " 下检测到 " + found.Count + " 个 fgloader 文件夹：\n\n" + sbPaths.ToString() + "\n是否将上述文件夹（含内部文件）全部移入回收站，并从服务器重新安装修复环境？";
             if (MessageBox.Show(msg, AppTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return false;
             List<string> errors = new List<string>();
