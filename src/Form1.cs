@@ -1505,9 +1505,8 @@ function updateStatus(msg, progress) {
             // 页面上拖入的文件会让浏览器导航到该文件：取消导航，按拖入安装处理
             if (e.Url == null || e.Url.ToString() == "about:blank") return;
             e.Cancel = true;
-            if (busy || !e.Url.IsFile || !File.Exists(e.Url.LocalPath)) return;
-            string ext = Path.GetExtension(e.Url.LocalPath).ToLowerInvariant();
-            if (ext == ".rbz" || ext == ".zip") InstallDroppedPackages(new List<string> { e.Url.LocalPath });
+            if (busy || !e.Url.IsFile || !IsInstallablePackage(e.Url.LocalPath)) return;
+            InstallDroppedPackages(new List<string> { e.Url.LocalPath });
         }
 
         private static List<string> GetInstallableDropFiles(DragEventArgs e)
@@ -1518,11 +1517,16 @@ function updateStatus(msg, progress) {
             if (paths == null) return result;
             foreach (string p in paths)
             {
-                if (string.IsNullOrEmpty(p) || !File.Exists(p)) continue;
-                string ext = Path.GetExtension(p).ToLowerInvariant();
-                if (ext == ".rbz" || ext == ".zip") result.Add(p);
+                if (IsInstallablePackage(p)) result.Add(p);
             }
             return result;
+        }
+
+        private static bool IsInstallablePackage(string path)
+        {
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
+            string ext = Path.GetExtension(path).ToLowerInvariant();
+            return ext == ".rbz" || ext == ".zip";
         }
 
         private void InstallDroppedPackages(List<string> files)
